@@ -78,7 +78,7 @@ namespace FendeBex.CS
             Font font = new Font("Tahoma", 8);
             SolidBrush brush = new SolidBrush(Color.Black);
 
-            float yMax = Convert.ToSingle(dt.Compute("Max(" + colY + ")", ""));
+            float yMax = Convert.ToSingle(dt.Rows.Count > 0 ? dt.Compute("Max(" + colY + ")", "") : 0);
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 int width = b.Width;

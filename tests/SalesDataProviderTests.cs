@@ -28,12 +28,14 @@ namespace FendeBex.CS
             Assert.Equal(0, m_Provider.GetSalesReport(1995).Rows.Count);
         }
 
-        [Fact]
-        public void BarChartIsTheYearsJpegInBinHex()
+        [Theory]
+        [InlineData(1997)]
+        [InlineData(1995)]
+        public void BarChartIsTheYearsJpegInBinHex(int year)
         {
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml(m_Provider.GetSalesReportBarChart(1997));
-            Assert.Equal("Sales report for 1997", doc.SelectSingleNode("/comment()").Value);
+            doc.LoadXml(m_Provider.GetSalesReportBarChart(year));
+            Assert.Equal("Sales report for " + year, doc.SelectSingleNode("/comment()").Value);
             byte[] jpeg = SoapHexBinary.Parse(doc.DocumentElement.InnerText).Value;
             Assert.Equal(doc.DocumentElement.GetAttribute("Size"), jpeg.Length.ToString());
             Image image = Image.FromStream(new MemoryStream(jpeg));
