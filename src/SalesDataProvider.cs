@@ -89,10 +89,10 @@ namespace FendeBex.CS
                 int columnWidth = Math.Min(width / dt.Rows.Count, 100);
 
                 float barHeight = ((Convert.ToSingle(dt.Rows[i][colY]) / yMax) * height);
-                int xBase = offset + height;
+                int yBase = offset + height;
                 int barHeightInt = (int)barHeight;
-                int y1 = xBase - barHeightInt;
-                int y2 = xBase - barHeightInt - textGap;
+                int y1 = yBase - barHeightInt;
+                int y2 = yBase - barHeightInt - textGap;
                 int x1 = i * columnWidth;
 
                 g.DrawString(dt.Rows[i][colY].ToString(),
@@ -109,7 +109,7 @@ namespace FendeBex.CS
                 gb.Dispose();
 
                 g.DrawString(dt.Rows[i][colX].ToString(),
-                    font, brush, x1, xBase + textGap);
+                    font, brush, x1, yBase + textGap);
             }
 
             // Return the XML string that represents the report
