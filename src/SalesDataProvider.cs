@@ -132,11 +132,9 @@ namespace FendeBex.CS
 
             // Get the Bitmap size
             int length = Convert.ToInt32(ms.Length);
-            // Create the array
-            Byte[] buffer = new Byte[Convert.ToUInt32(length)];
 
             // Retrieve the Bitmap data and store it in the buffer
-            buffer = ms.GetBuffer();
+            Byte[] buffer = ms.GetBuffer();
 
             // Close the stream
             ms.Close();
