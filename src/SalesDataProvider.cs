@@ -21,16 +21,14 @@ namespace FendeBex.CS
         public DataTable GetSalesReport(int theYear)
         {
             m_Year = theYear;
-            DataTable dt = ExecuteQuery(theYear);
-            return dt;
+            return ExecuteQuery(theYear);
         }
 
         public string GetSalesReportBarChart(int theYear)
         {
             m_Year = theYear;
             DataTable dt = GetSalesReport(theYear);
-            string s = CreateBarChart(dt);
-            return s;
+            return CreateBarChart(dt);
         }
 
         private DataTable ExecuteQuery(int theYear)
